@@ -10,6 +10,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
+using View = Microsoft.Deployment.WindowsInstaller.View;
 
 namespace CydaTro
 {
