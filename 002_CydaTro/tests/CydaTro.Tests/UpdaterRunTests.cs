@@ -7,14 +7,14 @@ namespace CydaTro.Tests
 	/// <summary>
 	/// Runs CydaTro.exe with mono in a folder holding the update files, as users run it. Under Mono the
 	/// program's data folders are under /usr/share, and the code's '\' stay in one folder name: the test
-	/// prepares them as the README says, as links to the nested folders. A message box is read from
-	/// mono's trace of MessageBox.Show, then the process is ended.
+	/// prepares them as the README says, as links to the nested folders. The windows shown are read from
+	/// mono's trace of MessageBox.Show and Control.Show; a message box ends the process.
 	/// </summary>
 	public class UpdaterRunTests : IDisposable
 	{
 		private const string Product = "/usr/share/QuadaRo Technologies/QuadaRo/Versions/10.0";
 		private const string ProductCode = "{AAAAAAAA-BBBB-CCCC-DDDD-EEEEEEEEEEEE}";
-		private const string Show = "ENTER: System.Windows.Forms.MessageBox:Show";
+		private const string Box = "ENTER: System.Windows.Forms.MessageBox:Show";
 		private readonly string _work = Directory.CreateTempSubdirectory("cydatro").FullName;
 
 		public UpdaterRunTests()
@@ -42,11 +42,11 @@ namespace CydaTro.Tests
 			Directory.Delete(_work, true);
 		}
 
-		/// <summary>Runs the updater; returns the trace line of the first message box shown, or null.</summary>
-		private string? Run(params string[] args)
+		/// <summary>Runs the updater; returns its trace, up to the first message box shown.</summary>
+		private string Run(params string[] args)
 		{
 			var start = new ProcessStartInfo("mono") { WorkingDirectory = _work, RedirectStandardOutput = true };
-			start.ArgumentList.Add("--trace=M:System.Windows.Forms.MessageBox:Show");
+			start.ArgumentList.Add("--trace=M:System.Windows.Forms.MessageBox:Show,M:System.Windows.Forms.Control:Show");
 			start.ArgumentList.Add("CydaTro.exe");
 			foreach (string arg in args)
 				start.ArgumentList.Add(arg);
@@ -54,21 +54,23 @@ namespace CydaTro.Tests
 			start.Environment["XDG_DATA_HOME"] = Path.Combine(_work, "data");
 			start.Environment["MONO_REGISTRY_PATH"] = Path.Combine(_work, "registry");
 			using Process process = Process.Start(start)!;
+			string trace = "";
 			for (string? line = process.StandardOutput.ReadLine(); line != null; line = process.StandardOutput.ReadLine())
 			{
-				if (line.Contains(Show))
+				trace += line + "\n";
+				if (line.Contains(Box))
 				{
 					process.Kill();
-					return line;
+					break;
 				}
 			}
 			process.WaitForExit();
-			return null;
+			return trace;
 		}
 
 		private void Update(string list, params string[] files)
 		{
-			Assert.Null(Run("-v", list));
+			Assert.DoesNotContain(Box, Run("-v", list));
 			foreach (string file in files)
 				File.WriteAllText(Path.Combine(_work, file), file);
 		}
@@ -89,7 +91,7 @@ namespace CydaTro.Tests
 		[Fact]
 		public void SetsTheUpdateListInTheConfig()
 		{
-			Assert.Null(Run("-v", "\"a.txt;$b.msp\""));
+			Assert.DoesNotContain(Box, Run("-v", "\"a.txt;$b.msp\""));
 
 			var config = new XmlDocument();
 			config.Load(Path.Combine(_work, "CydaTro.exe.config"));
@@ -101,7 +103,7 @@ namespace CydaTro.Tests
 		{
 			Update("a.txt;b.dat", "a.txt", "b.dat");
 
-			Assert.Null(Run());
+			Assert.DoesNotContain(Box, Run());
 			Assert.Equal("b.dat", File.ReadAllText(Path.Combine(Product, "Patches/b.dat")));
 			Assert.True(File.Exists(Path.Combine(Product, "Patches/a.txt")));
 		}
@@ -110,7 +112,7 @@ namespace CydaTro.Tests
 		public void ShowsWhatIsMissing()
 		{
 			Update("a.txt;b.dat", "a.txt");
-			Assert.Contains("The update file b.dat was not found.], [STRING:", Run());
+			Assert.Matches(@"The update file b\.dat was not found\.\], \[STRING:\w+:QuadaRo Update\]\)", Run());
 			Assert.True(File.Exists(Path.Combine(Product, "Patches/a.txt")));
 
 			File.Delete(Path.Combine(_work, "CydaTro.exe.config"));
@@ -128,17 +130,19 @@ namespace CydaTro.Tests
 			Update("$u.msp");
 
 			Patch("u.msp", "10.0.0.50", first);
-			Assert.Null(Run());
+			Assert.DoesNotContain(Box, Run());
 			Assert.Empty(Installed());
 
 			Patch("u.msp", "10.0.1.0", first);
-			Assert.Null(Run());
+			string applied = Run();
+			Assert.DoesNotContain(Box, applied);
+			Assert.Matches(@"ENTER: System\.Windows\.Forms\.Control:Show \(\)\(this:\w+\[CydaTro\.Processing ", applied);
 			Assert.Equal([first + ".msp"], Installed());
 			Assert.False(File.Exists(Path.Combine(Product, "Patches/u.msp")));
 			Assert.Contains("Applied patch " + first, File.ReadAllText(Path.Combine(_work, "Desktop/TS_INSTALLER_LOG.log")));
 
 			Patch("u.msp", "10.0.0.200", second);
-			Assert.Null(Run());
+			Assert.DoesNotContain(Box, Run());
 			Assert.Equal([first + ".msp"], Installed());
 			Assert.False(File.Exists(Path.Combine(Product, "Patches/u.msp")));
 
@@ -164,7 +168,7 @@ namespace CydaTro.Tests
 			File.WriteAllText(Path.Combine(_work, "setup.exe"), $"#!/bin/sh\necho \"$@\" > \"{_work}/launched\"\n");
 			File.SetUnixFileMode(Path.Combine(_work, "setup.exe"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
-			Assert.Null(Run("now"));
+			Assert.DoesNotContain(Box, Run("now"));
 			for (int i = 0; i < 50 && !File.Exists(Path.Combine(_work, "launched")); i++)
 				Thread.Sleep(100);
 			Assert.Equal(Path.Combine(_work, "CydaTro.exe") + " now", File.ReadAllText(Path.Combine(_work, "launched")).Trim());
