@@ -72,8 +72,7 @@ namespace Microsoft.Deployment.WindowsInstaller
 					Directory.CreateDirectory(folder);
 					File.Copy(patchPackage, Path.Combine(folder, patch.PatchCode.ToUpperInvariant() + ".msp"), true);
 				}
-				string logFolder = Path.GetDirectoryName(_logFile ?? "");
-				if (!string.IsNullOrEmpty(logFolder) && Directory.Exists(logFolder))
+				if (_logFile != null && Directory.Exists(Path.GetDirectoryName(_logFile)))
 				{
 					File.AppendAllText(_logFile, string.Format("{0:u} Applied patch {1} ({2}) to {3} with {4}{5}", DateTime.Now, patch.PatchCode, patchPackage, string.Join(";", patch.GetTargetProductCodes()), commandLine, Environment.NewLine));
 				}

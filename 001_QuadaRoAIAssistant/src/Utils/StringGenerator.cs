@@ -20,8 +20,7 @@ namespace QuadaRo.AIAssistant.Utils
         public static (string token, string signature) GenerateStrings(string payload, string sessionId)
         {
             string token = $"HMAC {sessionId}:{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
-            using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(GetProperty("SharedSecret")));
-            string signature = Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes(payload + token)));
+            string signature = Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(GetProperty("SharedSecret")), Encoding.UTF8.GetBytes(payload + token)));
             return (token, signature);
         }
     }
