@@ -66,7 +66,8 @@ namespace Microsoft.Deployment.WindowsInstaller
 		{
 			using (PatchPackage patch = new PatchPackage(patchPackage))
 			{
-				foreach (string product in patch.GetTargetProductCodes())
+				string[] products = patch.GetTargetProductCodes();
+				foreach (string product in products)
 				{
 					string folder = Path.Combine(CacheFolder, product.ToUpperInvariant());
 					Directory.CreateDirectory(folder);
@@ -74,7 +75,7 @@ namespace Microsoft.Deployment.WindowsInstaller
 				}
 				if (_logFile != null && Directory.Exists(Path.GetDirectoryName(_logFile)))
 				{
-					File.AppendAllText(_logFile, string.Format("{0:u} Applied patch {1} ({2}) to {3} with {4}{5}", DateTime.Now, patch.PatchCode, patchPackage, string.Join(";", patch.GetTargetProductCodes()), commandLine, Environment.NewLine));
+					File.AppendAllText(_logFile, string.Format("{0:u} Applied patch {1} ({2}) to {3} with {4}{5}", DateTime.Now, patch.PatchCode, patchPackage, string.Join(";", products), commandLine, Environment.NewLine));
 				}
 			}
 		}

@@ -162,7 +162,8 @@ namespace QuadaRo.AIAssistant.Tests
 
             AppSettings settings = SettingsHelper.Load(["900,200,AAAAAAAAAAA="]);
             Assert.Equal((400d, 250d), (settings.Left, settings.Top));
-            Assert.Equal((-400d, 150d), (SettingsHelper.Load(["left,top"]).Left, SettingsHelper.Load(["left,top"]).Top));
+            AppSettings unplaced = SettingsHelper.Load(["left,top"]);
+            Assert.Equal((-400d, 150d), (unplaced.Left, unplaced.Top));
 
             settings.FontSize = (int)FontSizes.Large;
             SettingsHelper.SaveSettings(settings);
