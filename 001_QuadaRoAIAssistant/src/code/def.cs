@@ -700,7 +700,15 @@ namespace QuadaRo.AIAssistant
                 string existingJson = File.ReadAllText(filePath);
                 if (!string.IsNullOrWhiteSpace(existingJson))
                 {
-                    existingHistory = JsonConvert.DeserializeObject<Dictionary<string, string>>(existingJson) ?? new Dictionary<string, string>();
+                    try
+                    {
+                        existingHistory = JsonConvert.DeserializeObject<Dictionary<string, string>>(existingJson) ?? new Dictionary<string, string>();
+                    }
+                    catch (JsonException ex)
+                    {
+                        FileOperations.Log(LogLevel.Error, $"Error: {ex.Message}\r\nStack: {ex.StackTrace}");
+                        return;
+                    }
                 }
             }
 
@@ -715,6 +723,7 @@ namespace QuadaRo.AIAssistant
 
             // Convert to JSON and save
             string json = JsonConvert.SerializeObject(existingHistory, Newtonsoft.Json.Formatting.Indented);
+            Directory.CreateDirectory(SaveFilePath);
             File.WriteAllText(filePath, json);
 
             _chatHistory.Clear();
