@@ -3,8 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using ColorDialog = System.Windows.Forms.ColorDialog;
-using ColorResult = System.Windows.Forms.DialogResult;
-using ColorModel = System.Drawing.Color;
 using QuadaRo.AIAssistant.Models;
 
 namespace QuadaRo.AIAssistant.Dialogs
@@ -28,13 +26,13 @@ namespace QuadaRo.AIAssistant.Dialogs
         {
             switch (Settings!.FontSize)
             {
-                case 10:
+                case (int)FontSizes.Small:
                     rbSmall.IsChecked = true;
                     break;
-                case 12:
+                case (int)FontSizes.Medium:
                     rbMedium.IsChecked = true;
                     break;
-                case 14:
+                case (int)FontSizes.Large:
                     rbLarge.IsChecked = true;
                     break;
                 default:
@@ -77,12 +75,12 @@ namespace QuadaRo.AIAssistant.Dialogs
 
             // Read settings from controls...
             Settings.FontSize = (bool)rbSmall.IsChecked!
-                ? 10
+                ? (int)FontSizes.Small
                 : (bool)rbMedium.IsChecked!
-                    ? 12
+                    ? (int)FontSizes.Medium
                     : (bool)rbLarge.IsChecked!
-                        ? 14
-                        : 12;
+                        ? (int)FontSizes.Large
+                        : (int)FontSizes.Medium;
 
             this.DialogResult = true;
             Close();
@@ -164,9 +162,9 @@ namespace QuadaRo.AIAssistant.Dialogs
                 SolidColorOnly = false
             };
 
-            if (dialog.ShowDialog() == ColorResult.OK)
+            if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                ColorModel picked = dialog.Color;
+                System.Drawing.Color picked = dialog.Color;
 
                 var brush = new SolidColorBrush(
                     Color.FromArgb(picked.A, picked.R, picked.G, picked.B)

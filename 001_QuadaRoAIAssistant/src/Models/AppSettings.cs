@@ -21,7 +21,7 @@ namespace QuadaRo.AIAssistant.Models
         public string ForegroundColor { get; set; } = "#FFFFFF";
         public string IdentifierColor { get; set; } = "#FF00BFFF";
         public string AIAssistBackColor { get; set; } = "#FF50545C";
-        public int FontSize { get; set; } = 12;
+        public int FontSize { get; set; } = (int)FontSizes.Medium;
 
         public AppSettings() { }
 
