@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Resources;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -44,7 +43,6 @@ namespace CydaTro
 			{
 				// Set up culture for resources
 				CydaTro.Properties.Resources.Culture = Thread.CurrentThread.CurrentUICulture;
-				ResourceManager resourceManager = new ResourceManager("CydaTro.Properties.Resources", typeof(Program).Assembly);
 
 				if (IsUpdatingConfig(args))
 					return;
@@ -279,9 +277,7 @@ namespace CydaTro
 						string[] subkeyvalue = registryhelper.GetValue(RebootPendingMultiString) as string[];
 						if (subkeyvalue != null && subkeyvalue.Any())
 						{
-							string[] stringArray = subkeyvalue as string[];
-
-							foreach (var value in stringArray)
+							foreach (var value in subkeyvalue)
 							{
 								if (value.Contains(Configmsi))
 								{

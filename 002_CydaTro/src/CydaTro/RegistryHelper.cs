@@ -34,9 +34,8 @@ namespace CydaTro
 						break;
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
-				var message = ex.Message;
 				rt = false;
 			}
 			return rt;
@@ -64,9 +63,8 @@ namespace CydaTro
 					return CurrentKey.GetValue(name);
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
-				var message = ex.Message;
 			}
 			return null;
 		}
@@ -76,7 +74,7 @@ namespace CydaTro
 			var rt = true;
 			try
 			{
-				if (registryKey.ToString() == "HKEY_CURRENT_USER")
+				if (registryKey == "HKEY_CURRENT_USER")
 					CurrentKey = Registry.CurrentUser.CreateSubKey(key);
 				else
 				{
