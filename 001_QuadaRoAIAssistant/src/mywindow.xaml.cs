@@ -460,7 +460,7 @@ namespace QuadaRo.AIAssistant
             };
             Button btnCopy = new Button
             {
-                Name = $"btnThumbsUp_{iCounter}",
+                Name = $"btnCopy_{iCounter}",
                 Width = 20,
                 Height = 20,
                 ToolTip = "Copy to Clipboard",
@@ -613,9 +613,9 @@ namespace QuadaRo.AIAssistant
         // Handles a click on a FAQ hyperlink to auto‑fill & run that FAQ
         private void Hyperlink_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is Hyperlink hl && hl.DataContext is FAQHolder category)
+            if (sender is Hyperlink hl && hl.DataContext is FAQHolder faq)
             {
-                QuestionTextBox.Text = category.Question;
+                QuestionTextBox.Text = faq.Question;
                 AskButton_ClickAsync(sender, e);
             }
         }

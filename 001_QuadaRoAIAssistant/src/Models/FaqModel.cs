@@ -130,13 +130,12 @@ namespace QuadaRo.AIAssistant.Models
                   ignoreCase: true);
 
                 var charBuffer = new char[29];
-                var charBufferSize = charBuffer.Length;
-                TSGetFullProductVersion(charBuffer, charBufferSize);
-                var sTSPubPath = FileOperations.StringFromCharBuffer(charBuffer);
+                TSGetFullProductVersion(charBuffer, charBuffer.Length);
+                var sProductVersion = FileOperations.StringFromCharBuffer(charBuffer);
 
                 //Confirm a valid version number is present. Bad data will cause the exception handling below 
                 //to abort the download of the FAQ.
-                var tsVersion = new Version(sTSPubPath);
+                var tsVersion = new Version(sProductVersion);
                 TSVersion = tsVersion;
 
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -144,7 +143,7 @@ namespace QuadaRo.AIAssistant.Models
                 var serverFileName = IOPath.GetFileName(new Uri(sUrl!).LocalPath);
                 var wsWorkspace = IOPath.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                    $"{@$"QuadaRo Technologies\QuadaRo\{tsVersion.Major}.{tsVersion.Minor}\Start\Workspaces\AppData\quickstart\V3"}"
+                    @$"QuadaRo Technologies\QuadaRo\{tsVersion.Major}.{tsVersion.Minor}\Start\Workspaces\AppData\quickstart\V3"
                 );
                 
                 if (!Directory.Exists(wsWorkspace))

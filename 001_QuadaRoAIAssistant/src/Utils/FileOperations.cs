@@ -43,9 +43,8 @@ namespace QuadaRo.AIAssistant.Utils
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex.Message;
             }
         }
 
