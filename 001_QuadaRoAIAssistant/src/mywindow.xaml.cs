@@ -442,7 +442,7 @@ namespace QuadaRo.AIAssistant
             StackPanel contentPanel = new StackPanel { Orientation = Orientation.Vertical };
             TextBlock idLabel = new TextBlock
             {
-                Text = $"Assistant",
+                Text = "Assistant",
                 Foreground = _identifierBrush,
                 FontWeight = FontWeights.Bold,
                 Margin = new Thickness(0, 0, 0, 4)
